@@ -132,7 +132,7 @@ internal sealed class CaptionDocument
                 CaptionTimeline.Change change = lane.Accept(item.Sequence, revision, item.Text, item.Complete);
                 if (change == CaptionTimeline.Change.Ignored) return false;
                 // Empty text and unchanged updates add no history line.
-                if (item.Text.Length > 0 && change is CaptionTimeline.Change.New or CaptionTimeline.Change.Updated)
+                if (item.Text.Length > 0 && change is CaptionTimeline.Change.Inserted or CaptionTimeline.Change.Replaced)
                 {
                     AddHistory("[" + item.Language + "] " + item.Text);
                 }

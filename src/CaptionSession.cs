@@ -14,6 +14,10 @@ using System.Threading.Channels;
 
 namespace Jalvavel.Subtitle;
 
+public sealed record Transcript(string Source, long Sequence, string Text, bool Final);
+public sealed record TranslationUpdate(string Source, long Sequence, string Language, string Text, bool Complete, long? Revision);
+public sealed record TranslationIssue(long Sequence, string Language, long? Revision);
+
 public sealed class CaptionSession : IAsyncDisposable {
   private readonly AppSettings settings;
   private readonly ClientWebSocket socket = new();
