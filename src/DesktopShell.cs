@@ -22,7 +22,7 @@ public static class DesktopShell
     public static ImageSource WindowIcon => icon ??= LoadIcon();
 
     /// <summary>
-    /// A failure is ignored: taskbar grouping is cosmetic, and ReadState then reports no ID.
+    /// The returned HRESULT is not checked: ReadState reports the ID that Windows actually holds.
     /// </summary>
     public static void Initialize(string appId) => SetCurrentProcessExplicitAppUserModelID(appId);
 
