@@ -6,6 +6,7 @@ using Xunit;
 
 namespace Jalvavel.Subtitle.Tests;
 
+[Collection("Loc")]
 public class DemoSessionTests {
   [Fact]
   public async Task PlaysCaptionsUntilCancelled() {

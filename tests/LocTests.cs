@@ -7,6 +7,7 @@
 using Xunit;
 namespace Jalvavel.Subtitle.Tests;
 
+[Collection("Loc")]
 public class LocTests
 {
     [Fact]
