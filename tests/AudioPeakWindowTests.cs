@@ -3,7 +3,6 @@
  * after that, a louder level displaces earlier quieter ones, input is clamped to 0..1, and Decibels
  * maps 1 to 0 dB and 0 to negative infinity.
  */
-using Xunit;
 namespace Jalvavel.Subtitle.Tests;
 
 public class AudioPeakWindowTests

@@ -4,7 +4,6 @@
  * one history line, and translation failures (reported, or produced by the Chinese guard) are kept
  * in Failures until a translation at the same or a newer revision supersedes them.
  */
-using Xunit;
 namespace Jalvavel.Subtitle.Tests;
 
 public class CaptionDocumentRealtimeTests

@@ -4,7 +4,6 @@
  * entries, eviction by entry count and by characters with evicted sequences staying rejected, and
  * truncation that keeps the text's end after "…" without splitting a surrogate pair.
  */
-using Xunit;
 namespace Jalvavel.Subtitle.Tests;
 
 using Change = CaptionTimeline.Change;

@@ -3,7 +3,6 @@
  * (and bare Japanese greetings) are rejected, a quoted Japanese sentence is still seen, while
  * Chinese text with a short quoted Japanese name is accepted; other targets are never rejected.
  */
-using Xunit;
 namespace Jalvavel.Subtitle.Tests;
 
 public class ChineseTranslationGuardTests

@@ -2,7 +2,6 @@
  * Runs the demo for a few captions into a realtime document, joined the way MainWindow.StartDemo
  * joins it, and checks what reached the timelines and that cancelling ends it quietly.
  */
-using Xunit;
 
 namespace Jalvavel.Subtitle.Tests;
 

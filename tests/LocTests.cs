@@ -4,7 +4,6 @@
  * primary language and from an unknown language to English. These are the only tests that change
  * the global Loc.Language, and they restore it.
  */
-using Xunit;
 namespace Jalvavel.Subtitle.Tests;
 
 [Collection("Loc")]

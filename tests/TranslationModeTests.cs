@@ -3,7 +3,6 @@
  * ValidateReady accepts a ready reply whose mode matches, refuses another or a non-string mode, and
  * refuses "complete" when the reply names no mode.
  */
-using Xunit;
 using System.Text.Json;
 
 namespace Jalvavel.Subtitle.Tests;

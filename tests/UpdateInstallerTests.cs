@@ -4,7 +4,6 @@
  * fully qualified "started-" file under the update root; ApplyAsync exits with 1 on malformed
  * arguments.
  */
-using Xunit;
 using System.IO;
 
 namespace Jalvavel.Subtitle.Tests;
