@@ -20,7 +20,11 @@ public sealed record AccountStatus(AccountUser User, long ExpiresAt, long Server
 
 public static class AccountClient
 {
-    public const string BaseUrl = "https://api.subtitle-service.example/jalvavel/api/subtitle/";
+    /// <summary>
+    /// JALVAVEL_SUBTITLE_API, read once at start, replaces this address, so the app can talk to the
+    /// stand-in in stubs/SubtitleService.
+    /// </summary>
+    public static readonly string BaseUrl = Environment.GetEnvironmentVariable("JALVAVEL_SUBTITLE_API") ?? "https://api.subtitle-service.example/jalvavel/api/subtitle/";
     /// <summary>
     /// BaseUrl ends with a slash, so relative paths such as "account/login" are appended to it
     /// rather than replacing its last segment.

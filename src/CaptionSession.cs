@@ -45,7 +45,7 @@ public sealed class CaptionSession : IAsyncDisposable {
   internal event Action<string, int, float>? SourceActivity;
   public IReadOnlyList<string> History => captions.History;
   internal long SentAudioBytes { get; private set; }
-  public CaptionSession(AppSettings settings) : this(settings, new Uri("https://api.captions.example/app/api/subtitle/".Replace("https://", "wss://") + "live")) { }
+  public CaptionSession(AppSettings settings) : this(settings, new Uri((Environment.GetEnvironmentVariable("JALVAVEL_SUBTITLE_API") ?? "https://api.captions.example/app/api/subtitle/").Replace("https://", "wss://").Replace("http://", "ws://") + "live")) { }
   internal CaptionSession(AppSettings settings, Uri endpoint) {
     this.settings=settings.Copy(); this.endpoint=endpoint; captions=new(TranslationMode.Normalize(settings.TranslationMode), settings.Targets); Languages.Validate(settings.Targets);
     // Label attached to every transcript, translation and level event: Both gives "mixed", System

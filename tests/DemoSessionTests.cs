@@ -18,7 +18,9 @@ public class DemoSessionTests {
       update => { Interlocked.Increment(ref callbacks); document.Translation(update); },
       stop.Token);
 
-    await Task.Delay(DemoSession.CaptionMilliseconds * 2 + DemoSession.PartialMilliseconds + 200);
+    // Two captions give a partial, a final and two translations each; a busy machine may take
+    // longer than their two intervals.
+    for (var waited = 0; Volatile.Read(ref callbacks) < 8 && waited < 20000; waited += 50) await Task.Delay(50);
     stop.Cancel();
     await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
     var seen = Volatile.Read(ref callbacks);
