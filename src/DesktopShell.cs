@@ -7,19 +7,15 @@
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Media;
-using System.Windows.Media.Imaging;
 
 namespace Jalvavel.Subtitle;
 
 public static class DesktopShell
 {
-    private static ImageSource? icon;
-
     /// <summary>
-    /// Built on first use, because the pack URI only resolves once the WPF application exists. It
-    /// is frozen so any thread may read it.
+    /// The application's AppIcon resource, the same logo the login window shows beside its title.
     /// </summary>
-    public static ImageSource WindowIcon => icon ??= LoadIcon();
+    public static ImageSource WindowIcon => (ImageSource)Application.Current.FindResource("AppIcon");
 
     /// <summary>
     /// The returned HRESULT is not checked: ReadState reports the ID that Windows actually holds.
@@ -41,17 +37,6 @@ public static class DesktopShell
             finally { Marshal.FreeCoTaskMem(buffer); }
         }
         return new { appUserModelId = appId, windowIcon = window.Icon is not null };
-    }
-
-    private static BitmapImage LoadIcon()
-    {
-        var image = new BitmapImage();
-        image.BeginInit();
-        image.UriSource = new Uri("pack://application:,,,/Assets/Logo.png");
-        image.CacheOption = BitmapCacheOption.OnLoad;
-        image.EndInit();
-        image.Freeze();
-        return image;
     }
 
     [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
