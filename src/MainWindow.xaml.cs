@@ -567,7 +567,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
   /// <summary>
   /// Does nothing while already busy or idle. A demo is stopped by cancelling its token and
   /// awaiting its task. A live session is stopped and its history is kept in `savedHistory` for
-  /// export.
+  /// export, even when the stop fails.
   /// </summary>
   private async Task StopAsync()
   {
@@ -585,8 +585,8 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
       }
       else if (session != null)
       {
-        await session.StopAsync();
-        savedHistory = session.History.ToArray();
+        try { await session.StopAsync(); }
+        finally { savedHistory = session.History.ToArray(); }
       }
     }
     catch (Exception error) { ShowError("stop_failed", error); }
