@@ -10,7 +10,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -243,13 +242,11 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
   {
     if (!IsMinimalMode || e.ChangedButton != System.Windows.Input.MouseButton.Left) return;
     for (var source = e.OriginalSource as DependencyObject; source != null;
-      source = source is System.Windows.Media.Visual
-        ? System.Windows.Media.VisualTreeHelper.GetParent(source)
-        : System.Windows.LogicalTreeHelper.GetParent(source))
+      source = source is Visual
+        ? VisualTreeHelper.GetParent(source)
+        : LogicalTreeHelper.GetParent(source))
     {
-      if (source is System.Windows.Controls.Primitives.ButtonBase
-        or System.Windows.Controls.Primitives.ScrollBar
-        or System.Windows.Controls.RichTextBox) return;
+      if (source is ButtonBase or ScrollBar or RichTextBox) return;
     }
     try
     {
@@ -310,7 +307,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
     UpdatePaneSizes();
     // The UniformGrid exists only after the ItemsControl has generated its panel. Until then this
     // is null and only density and sizes are updated, which is why Loaded calls this method again.
-    var grid = FindVisual<System.Windows.Controls.Primitives.UniformGrid>(LaneItems);
+    var grid = FindVisual<UniformGrid>(LaneItems);
     if (grid != null)
     {
       if (grid.Columns == columns) return;
@@ -325,9 +322,9 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
   /// </summary>
   private static T? FindVisual<T>(DependencyObject parent) where T : DependencyObject
   {
-    for (var i = 0; i < System.Windows.Media.VisualTreeHelper.GetChildrenCount(parent); i++)
+    for (var i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
     {
-      var child = System.Windows.Media.VisualTreeHelper.GetChild(parent, i);
+      var child = VisualTreeHelper.GetChild(parent, i);
       if (child is T match) return match;
       var nested = FindVisual<T>(child);
       if (nested != null) return nested;
@@ -402,9 +399,9 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
     ApplyPresentation();
   }
 
-  private readonly System.Collections.Generic.Dictionary<Control, Color> backgroundColors = new();
-  private System.Collections.Generic.Dictionary<string, long> laneSequences = new(StringComparer.Ordinal);
-  private System.Collections.Generic.Dictionary<string, long> translationIssues = new(StringComparer.Ordinal);
+  private readonly Dictionary<Control, Color> backgroundColors = new();
+  private Dictionary<string, long> laneSequences = new(StringComparer.Ordinal);
+  private Dictionary<string, long> translationIssues = new(StringComparer.Ordinal);
   private List<CaptionLane> lanes = new();
   private string[] savedHistory = [];
   private readonly DispatcherTimer accountTimer = new() { Interval = TimeSpan.FromMinutes(1) };

@@ -10,13 +10,6 @@
 using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
-using System.Net.Http;
-using System.Windows;
-using WpfButton = System.Windows.Controls.Button;
-using WpfCheckBox = System.Windows.Controls.CheckBox;
-using WpfKeyEventArgs = System.Windows.Input.KeyEventArgs;
-using WpfKey = System.Windows.Input.Key;
-using WpfColor = System.Windows.Media.Color;
 
 namespace Jalvavel.Subtitle;
 

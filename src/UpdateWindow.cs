@@ -6,17 +6,10 @@
  * ShowDialog returns it; cancelling or closing returns null. Closing also cancels a running
  * download and sets a flag so late callbacks leave the UI alone.
  */
-using System.IO;
-using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using System.Windows.Input;
-using WpfButton = System.Windows.Controls.Button;
-using WpfCheckBox = System.Windows.Controls.CheckBox;
-using WpfKeyEventArgs = System.Windows.Input.KeyEventArgs;
-using WpfKey = System.Windows.Input.Key;
-using WpfColor = System.Windows.Media.Color;
+using System.Windows.Media;
 
 namespace Jalvavel.Subtitle;
 
@@ -25,7 +18,7 @@ public sealed class UpdateWindow
     readonly AppRelease release;
     readonly TextBlock status;
     readonly ProgressBar progress;
-    readonly WpfButton install;
+    readonly Button install;
     /// <summary>
     /// Non-null only while a download runs; Download uses it to block re-entry and Closing uses it
     /// to cancel.
@@ -60,7 +53,7 @@ public sealed class UpdateWindow
         {
             Text = Loc.T("update_restart_notice"),
             TextWrapping = TextWrapping.Wrap,
-            Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(163, 173, 190)),
+            Foreground = new SolidColorBrush(Color.FromRgb(163, 173, 190)),
             Margin = new Thickness(0, 0, 0, 14)
         });
         if (!canInstall)
@@ -69,7 +62,7 @@ public sealed class UpdateWindow
             {
                 Text = Loc.T("update_stop_first"),
                 TextWrapping = TextWrapping.Wrap,
-                Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(245, 174, 131)),
+                Foreground = new SolidColorBrush(Color.FromRgb(245, 174, 131)),
                 Margin = new Thickness(0, 0, 0, 14)
             });
         }
@@ -79,8 +72,8 @@ public sealed class UpdateWindow
         {
             Maximum = 1,
             Height = 6,
-            Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(242, 118, 59)),
-            Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(42, 48, 61)),
+            Foreground = new SolidColorBrush(Color.FromRgb(242, 118, 59)),
+            Background = new SolidColorBrush(Color.FromRgb(42, 48, 61)),
             Visibility = Visibility.Collapsed,
             Margin = new Thickness(0, 0, 0, 14)
         };
@@ -88,9 +81,8 @@ public sealed class UpdateWindow
         stack.Children.Add(progress);
 
         var buttons = new UniformGrid { Columns = 2 };
-        var cancel = new WpfButton { Content = Loc.T("cancel"), IsCancel = true, Margin = new Thickness(0, 0, 6, 0) };
-        install = new WpfButton { Content = Loc.T("download_install"), IsEnabled = canInstall, Margin = new Thickness(6, 0, 0, 0), Background = new System.Windows.Media.SolidColorBrush(
-            System.Windows.Media.Color.FromRgb(199, 70, 11)) };
+        var cancel = new Button { Content = Loc.T("cancel"), IsCancel = true, Margin = new Thickness(0, 0, 6, 0) };
+        install = new Button { Content = Loc.T("download_install"), IsEnabled = canInstall, Margin = new Thickness(6, 0, 0, 0), Background = new SolidColorBrush(Color.FromRgb(199, 70, 11)) };
         buttons.Children.Add(cancel);
         buttons.Children.Add(install);
         stack.Children.Add(buttons);
