@@ -85,7 +85,7 @@ internal sealed class CaptionDocument
             if (!targetSet.Contains(item.Language)
                 || item.Sequence < 0
                 || item.Revision is < 0
-                || mode == "complete" && item.Revision is null)
+                || mode == TranslationMode.Complete && item.Revision is null)
             {
                 return false;
             }
@@ -105,7 +105,7 @@ internal sealed class CaptionDocument
 
             // History indices returned here refer to the history list. AddHistory informs
             // completeHistory of every line appended outside it.
-            if (mode == "complete")
+            if (mode == TranslationMode.Complete)
             {
                 CompleteTranslationHistory.Change change = completeHistory.Accept(
                     item.Language, item.Sequence, revision, item.Text, item.Complete);
@@ -158,7 +158,7 @@ internal sealed class CaptionDocument
             if (!targetSet.Contains(issue.Language)
                 || issue.Sequence < 0
                 || issue.Revision is < 0
-                || mode == "complete" && issue.Revision is null)
+                || mode == TranslationMode.Complete && issue.Revision is null)
             {
                 return false;
             }
@@ -167,7 +167,7 @@ internal sealed class CaptionDocument
             // Without an explicit revision, the failure takes the next revision after the lane's
             // latest.
             long revision = issue.Revision ?? Increment(lane.LatestRevision(issue.Sequence));
-            if (mode == "complete" && !completeHistory.RecordFailure(issue.Language, issue.Sequence, revision))
+            if (mode == TranslationMode.Complete && !completeHistory.RecordFailure(issue.Language, issue.Sequence, revision))
             {
                 return false;
             }

@@ -112,14 +112,14 @@ public sealed class CaptionSession : IAsyncDisposable {
       case "error": var code=item.GetProperty("code").GetString(); throw new InvalidOperationException(code);
       // A missing or negative sequence, or a revision that is present but invalid, drops the
       // message silently. An absent revision is passed on as null.
-      case "translation_error": { var miss=Integer(item,"sequence"); if (!miss.HasValue||!ValidRevision(item))return true; long missId=miss.Value; var issue=new TranslationIssue(missId,item.GetProperty("target").GetString()!,Integer(item,"revision")); if (captions.Failure(issue))TranslationFailed?.Invoke(issue); break; }
+      case "translation_error": { var seq=Integer(item,"sequence"); if (!seq.HasValue||!ValidRevision(item))return true; var issue=new TranslationIssue(seq.Value,item.GetProperty("target").GetString()!,Integer(item,"revision")); if (captions.Failure(issue))TranslationFailed?.Invoke(issue); break; }
       // Only the JSON literal true marks a transcript final. An absent field or any other value
       // counts as not final.
       case "transcript": { var seq=Integer(item,"sequence"); if (!seq.HasValue)return true; var transcript=new Transcript(source,seq.Value,item.GetProperty("text").GetString()!,item.TryGetProperty("final",out var final)&&final.ValueKind==JsonValueKind.True); if (captions.Transcript(transcript))TranscriptReceived?.Invoke(transcript); break; }
       // With no final field, the update is final unless the mode is "complete". If the captions
       // reject it but hold a failure for this target at the same sequence, that failure is raised
       // again with its stored revision.
-      case "translation": { var seq=Integer(item,"sequence"); if (!seq.HasValue)return true; if (!ValidRevision(item))return true; var target=item.GetProperty("target").GetString()!; var translation=new TranslationUpdate(source,seq.Value,target,item.GetProperty("text").GetString()!,item.TryGetProperty("final",out var tf)?tf.ValueKind==JsonValueKind.True:settings.TranslationMode!="complete",Integer(item,"revision")); if (captions.Translation(translation))TranslationReceived?.Invoke(translation); else if (captions.Failures.TryGetValue(target,out var failure)&&failure.Item1==seq.Value)TranslationFailed?.Invoke(new(seq.Value,target,failure.Item2)); break; }
+      case "translation": { var seq=Integer(item,"sequence"); if (!seq.HasValue)return true; if (!ValidRevision(item))return true; var target=item.GetProperty("target").GetString()!; var translation=new TranslationUpdate(source,seq.Value,target,item.GetProperty("text").GetString()!,item.TryGetProperty("final",out var final)?final.ValueKind==JsonValueKind.True:settings.TranslationMode!=TranslationMode.Complete,Integer(item,"revision")); if (captions.Translation(translation))TranslationReceived?.Invoke(translation); else if (captions.Failures.TryGetValue(target,out var failure)&&failure.Sequence==seq.Value)TranslationFailed?.Invoke(new(seq.Value,target,failure.Revision)); break; }
     } return true;
   }
   private static bool ValidRevision(JsonElement item)=>!item.TryGetProperty("revision",out _)||Integer(item,"revision")!=null;

@@ -18,7 +18,7 @@ internal static class ChineseTranslationGuard {
     var normalized=target.ToLowerInvariant().Replace('_','-');
     if(normalized!="zh"&&normalized!="zh-cn"&&normalized!="zh-tw")return false;
     if(text.Length==0)return false;
-    var neutral=Regex.Replace(text,"“[^”]*”|‘[^’]*’|「[^」]*」|『[^』]*』|《[^》]*》|\"[^\"]*\"",match=>{var value=match.Value;var inner=value[1..^1];var innerScripts=new Scripts(inner).Count();
+    var neutral=Regex.Replace(text,"“[^”]*”|‘[^’]*’|「[^」]*」|『[^』]*』|《[^》]*》|\"[^\"]*\"",match=>{var inner=match.Value[1..^1];var innerScripts=new Scripts(inner).Count();
       // A quote is kept if its inner text has over 24 runes, over 12 kana plus Hangul, sentence
       // punctuation or a Japanese predicate. Otherwise it becomes a space.
       return inner.EnumerateRunes().Count()>24||innerScripts.Kana+innerScripts.Hangul>12||Regex.IsMatch(inner,"[.。！？!?;；\\n\\r]")||JapanesePredicates.Any(inner.Contains)?match.Value:" ";

@@ -111,7 +111,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
     // makes existing lanes pick up the new padding, margins and heights.
     foreach (var n in new[] { nameof(IsCompactLayout), nameof(LanePadding), nameof(LaneMargin), nameof(LaneHeadingMargin), nameof(LaneMinimumHeight), nameof(CaptionFontSize) })
       PropertyChanged?.Invoke(this, new(n));
-    DemoVersion.Visibility = compact ? Visibility.Collapsed : Visibility.Visible;
+    VersionText.Visibility = compact ? Visibility.Collapsed : Visibility.Visible;
     AppTitle.FontSize = compact ? 17 : 19;
     TitlePanel.Margin = new(0, 0, 0, compact ? 7 : 14);
     ToolbarPanel.Margin = new(0, 0, 0, compact ? 5 : 14);
@@ -165,10 +165,10 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
     // The lower limit of .40 keeps 1−opacity² away from zero only when opacity is below 1, and the
     // value 1 is handled on its own in the next line.
     var opacity = Math.Clamp(settings.WindowOpacity, .40, 1);
-    var backgroundClearness = opacity * opacity;
-    var captionClearness = opacity >= 1 ? 1 : (opacity - backgroundClearness) / (1 - backgroundClearness);
-    Resources["WindowBackground"] = new SolidColorBrush(Color.FromArgb((byte)Math.Round(backgroundClearness * 255), 16, 19, 26));
-    Resources["CaptionBackground"] = new SolidColorBrush(Color.FromArgb((byte)Math.Round(captionClearness * 255), 25, 29, 38));
+    var backgroundOpacity = opacity * opacity;
+    var captionOpacity = opacity >= 1 ? 1 : (opacity - backgroundOpacity) / (1 - backgroundOpacity);
+    Resources["WindowBackground"] = new SolidColorBrush(Color.FromArgb((byte)Math.Round(backgroundOpacity * 255), 16, 19, 26));
+    Resources["CaptionBackground"] = new SolidColorBrush(Color.FromArgb((byte)Math.Round(captionOpacity * 255), 25, 29, 38));
     WindowFrame.BorderBrush = new SolidColorBrush(Color.FromArgb((byte)Math.Round(opacity * 255), 59, 66, 81));
     var clearControls = TitleActions.Children.OfType<Control>()
       .Concat(ToolbarPanel.Children.OfType<Control>())
@@ -181,7 +181,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
       if (!backgroundColors.TryGetValue(control, out var color) && control.Background is SolidColorBrush brush)
         backgroundColors[control] = color = brush.Color;
       if (backgroundColors.ContainsKey(control))
-        control.Background = new SolidColorBrush(Color.FromArgb((byte)Math.Round(captionClearness * color.A), color.R, color.G, color.B));
+        control.Background = new SolidColorBrush(Color.FromArgb((byte)Math.Round(captionOpacity * color.A), color.R, color.G, color.B));
     }
     var visibility = IsMinimalMode ? Visibility.Collapsed : Visibility.Visible;
     TitlePanel.Visibility = ToolbarPanel.Visibility = StatusPanel.Visibility = visibility;
@@ -367,7 +367,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
   {
     Loc.Language = settings.UiLanguage;
     Title = AppTitle.Text = Loc.T("app_name");
-    DemoVersion.Text = AppUpdater.DisplayVersion;
+    VersionText.Text = AppUpdater.DisplayVersion;
     SettingsButton.Content = Loc.T("settings");
     LogoutButton.Content = Loc.T("logout");
     ExportButton.Content = Loc.T("export");
@@ -550,7 +550,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
       || !settings.BillingNoticeAccepted)
       return;
     savedDemoDocument = displayDocument;
-    displayDocument = new("realtime", settings.Targets);
+    displayDocument = new(TranslationMode.Realtime, settings.Targets);
     ApplySettings();
     demo = true;
     active = new();
