@@ -32,8 +32,7 @@ public sealed class LoginWindow : Window {
     this.settings = settings;
     Width = 510;
     SizeToContent = SizeToContent.Height;
-    var workArea = SystemParameters.WorkArea;
-    MaxHeight = workArea.Height - 30;
+    MaxHeight = SystemParameters.WorkArea.Height - 30;
     WindowStyle = WindowStyle.None;
     ResizeMode = ResizeMode.NoResize;
     WindowStartupLocation = WindowStartupLocation.CenterScreen;
@@ -73,8 +72,8 @@ public sealed class LoginWindow : Window {
     header.Children.Add(branding);
     body.Children.Add(header);
 
-    foreach (UIElement element in new UIElement[] { intro, userLabel, username, passwordLabel, password, state, login }) {
-      ((FrameworkElement)element).Margin = new Thickness(0, 8, 0, 8);
+    foreach (var element in new FrameworkElement[] { intro, userLabel, username, passwordLabel, password, state, login }) {
+      element.Margin = new Thickness(0, 8, 0, 8);
       body.Children.Add(element);
     }
     // Only the username is prefilled; the password is never restored.

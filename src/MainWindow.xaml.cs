@@ -82,8 +82,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
     // as "-0". Replacing it with 0 shows "0". Silence (negative infinity) is shown as "−∞".
     var value = double.IsNegativeInfinity(decibels) ? "−∞" : (rounded == 0 ? 0 : rounded).ToString("0", CultureInfo.InvariantCulture);
     PeakLevelText.Text = string.Format(Loc.T("audio_peak_value"), value);
-    var tooltip = Loc.T("audio_peak_tooltip");
-    LevelMeter.ToolTip = PeakLevelText.ToolTip = tooltip;
+    LevelMeter.ToolTip = PeakLevelText.ToolTip = Loc.T("audio_peak_tooltip");
   }
 
   private void ResetAudioMeter()

@@ -15,7 +15,7 @@ using System.Text.Json;
 namespace Jalvavel.Subtitle;
 
 public partial class SettingsWindow : Window {
- readonly bool accountPreview; AccountStatus account;
+ readonly bool accountPreview; AccountStatus? account;
  readonly bool demoRunning;
  readonly bool sessionRunning;
  CancellationTokenSource? checkingUpdate;
@@ -93,7 +93,7 @@ public partial class SettingsWindow : Window {
   TranslationModeLabel.Text=Loc.T("subtitle_translation_mode_title");
   OriginalFontLabel.Text=Loc.T("original");
   TranslationFontLabel.Text=Loc.T("target_languages");
-  foreach(var choice in modeChoices){string mode=choice.Key;var option=choice.Value;option.Content=new StackPanel{
+  foreach(var (mode,option) in modeChoices){option.Content=new StackPanel{
     Children={new TextBlock{Text=Loc.T("subtitle_translation_mode_"+mode),TextWrapping=TextWrapping.Wrap},
      new TextBlock{Text=Loc.T("subtitle_translation_mode_"+mode+"_help"),TextWrapping=TextWrapping.Wrap,FontSize=11,Foreground=(System.Windows.Media.Brush)FindResource("Muted"),Margin=new(0,4,0,0)}}};}
   CancelButton.Content=Loc.T("cancel");
@@ -159,7 +159,7 @@ public partial class SettingsWindow : Window {
   }catch(OperationCanceledException)when(cancellation.IsCancellationRequested){}
   catch(Exception error){if(!cancellation.IsCancellationRequested)ErrorWindow.Show(this,Loc.T("update_check_failed"),error);}
   finally{checkingUpdate=null;CheckUpdateButton.IsEnabled=true;CheckUpdateButton.Content=Loc.T("check_updates");}
- }finally{cancellation?.Dispose();}}
+ }finally{cancellation.Dispose();}}
  /// <summary>
  /// Cancels a running update check so its result is ignored once the window is gone.
  /// </summary>

@@ -57,7 +57,7 @@ internal static class UpdateInstaller
             throw new InvalidDataException();
     }
 
-    internal static void ValidateProductIdentity(string targetProduct, string updateProduct)
+    internal static void ValidateProductIdentity(string? targetProduct, string? updateProduct)
     {
         // A null product name also fails this check.
         if (targetProduct != "Jalvavel.Subtitle" || updateProduct != "Jalvavel.Subtitle")
