@@ -13,7 +13,10 @@ using System.Security.Cryptography;
 
 namespace Jalvavel.Subtitle;
 
-/// <summary>The complete parent swap mandate, parsed before any executable path is opened.</summary>
+/// <summary>
+/// The helper's arguments: the executable to replace, the parent's id and UTC start ticks, and the
+/// hashes of the old and new executable. They are parsed before any file is opened.
+/// </summary>
 internal sealed record UpdateInstallPlan(string Target, int ParentId, long ParentStartedAt, string OldHash,
     string NewHash);
 
@@ -218,7 +221,7 @@ internal static class UpdateInstaller
             if (restarted.HasExited) throw new InvalidOperationException();
             if (File.Exists(ready))
             {
-                // Only a process still alive after the interactive probe identifies a stable baseline.
+                // The new process must still be running one second after it wrote the file.
                 await Task.Delay(1000);
                 if (restarted.HasExited) throw new InvalidOperationException();
                 return;
@@ -231,7 +234,9 @@ internal static class UpdateInstaller
         throw new TimeoutException();
     }
 
-    /// <summary>Verifies the unique executable-local rendezvous path before it is signalled.</summary>
+    /// <summary>
+    /// Checks the started- path that the helper passed before the returned action writes it.
+    /// </summary>
     internal static Action StartupSignal(string[] args)
     {
         // Any other argument shape, including a --update-failed launch, gets a no-op signal.
